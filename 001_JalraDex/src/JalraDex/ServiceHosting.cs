@@ -80,12 +80,12 @@ namespace JalraDex
             if (Alive) return;
             Stop();
             Installer.ValidateTree();
-            string agent = Path.Combine(ManagedConstants.AgentFolder, "ObnoNexAgent.exe");
-            string config = Path.Combine(ManagedConstants.AgentFolder, "ObnoNexAgent.msh");
+            string agent = Path.Combine(ManagedConstants.AgentFolder, "QuaveRiaBeheerAgent.exe");
+            string config = Path.Combine(ManagedConstants.AgentFolder, "QuaveRiaBeheerAgent.msh");
             // The files are checked against fixed SHA-256 style hashes before each start, so a
             // changed file prevents the launch.
-            Installer.VerifyHash(agent, "2f27b3ec6365d4164e3dd840402a37995870f38684831e9e064f4ad9882f9482");
-            Installer.VerifyHash(config, "b2446191296ce1c0f0585fe63002019d8a782562de3481760791dbedb07b3886");
+            Installer.VerifyHash(agent, PayloadHashes.Agent);
+            Installer.VerifyHash(config, PayloadHashes.Config);
             // If wrapping the started agent fails, the native stop runs so no agent is left
             // outside the job.
             try { process = new ServiceProcessJob(ServiceNative.StartAgent(Process.GetCurrentProcess().Id)); } catch { ServiceNative.StopAgent(); throw; }
@@ -117,7 +117,7 @@ namespace JalraDex
 
         internal BrokerService()
         {
-            ServiceName = "VelmeDex";
+            ServiceName = ManagedConstants.Service;
             CanStop = true;
             CanShutdown = true;
             AutoLog = false;
@@ -157,7 +157,7 @@ namespace JalraDex
             security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
             // One instance only: a single caller is served at a time, with a new pipe created
             // after each one.
-            return new NamedPipeServerStream("VelmeDex.LocalControl.v1", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 1024, 1024, security);
+            return new NamedPipeServerStream(ManagedConstants.Pipe, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 1024, 1024, security);
         }
 
         void Listen()

@@ -111,7 +111,7 @@ namespace LorneLix
             }
             if (Process != null)
             {
-                if (!Process.WaitForExit(5000)) throw new InvalidOperationException("De hulpsessie is nog niet volledig gestopt. Sluit de app en neem contact op met Contoso.");
+                if (!Process.WaitForExit(5000)) throw new InvalidOperationException("De hulpsessie is nog niet volledig gestopt. Sluit de app en neem contact op met QuaveRia.");
                 Process.Dispose();
                 Process = null;
             }

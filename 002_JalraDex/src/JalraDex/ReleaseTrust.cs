@@ -22,7 +22,7 @@ namespace JalraDex {
                 // The key is used in memory only and is not saved in a key container.
                 rsa.PersistKeyInCsp=false;
                 // RSA-publieksleutel.
-                rsa.FromXmlString(@"<RSAKeyValue><Modulus>tcDNP1sOJbj/IsL1d6SjVw+FCYo7qtqoIuQO54lUwBYfGNtKdX8B6q2TIYAUluIfXQNiIeWycCbtxHH+30v1Y5rFOc8LWAvpdJdZITHKoO1UG7seVYRm3z/tX2H4Y5wHiOHjDgcCxlajj5+8pRuD0ofTpqeJyoftQb+7pgD70JaW5OIE6mh/b2QlDNWP5fe4vocBkLKIDekxwwOVOPkXWgEAcFj4WuTInLw8nDDnQPkvGBSsA/Z5vzFOWUvH6FrRan0HTpBCl1D0evQ5urCzjXT74MFAErhyDxifTjiZxKT5VVnSKJiLSAj56M9XZV0GruLogCM1ErPHTQEcvugwJPrPIhVuKqbXl4U/jgzK/k4PfvAIXKonrGxHNBN9NCzxHfEVvyPZ5vVplMcf4sIXXi+qPx6CnhMGwuURuRfD96LvjpsulCm0CoT1XvBTrVCA0OgeGc7d8qhDWev5LGaiFWI8PfwfBRxRaKwFz+Ez1jUrTatKj0wbYyiP1u76I30R</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+                rsa.FromXmlString(ReleasePublicKey.Xml);
                 // The signature covers these exact bytes, and the text is parsed only after it
                 // passes.
                 if (!rsa.VerifyData(body,CryptoConfig.MapNameToOID("SHA256"),signature))
