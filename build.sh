@@ -1,0 +1,20 @@
+#!/bin/bash
+# Installs what this machine lacks, builds the Win32 stand-in and both programs into bin/,
+# and with "test" runs the tests. Run as root (apt-get and the machine-wide Mono map need it).
+set -e
+cd "$(dirname "$0")"
+if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v gcc >/dev/null; then
+    apt-get update
+    DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete xvfb xauth gcc
+fi
+# The Win32 stand-in (stubs/win32.c), mapped for every Mono process as Windows' own DLLs are.
+gcc -shared -fPIC -O2 -Wall -Wno-format-truncation -o /usr/local/lib/libwin32stub.so stubs/win32.c -lpthread
+if ! grep -q libwin32stub /etc/mono/config; then
+    # Mono maps a few kernel32.dll entries to itself; the stand-in's map must follow that block.
+    sed -i '/<dllmap dll="i:kernel32.dll">/,/<\/dllmap>/ s|</dllmap>|&\n\t<dllmap dll="kernel32.dll" target="/usr/local/lib/libwin32stub.so"/>\n\t<dllmap dll="advapi32.dll" target="/usr/local/lib/libwin32stub.so"/>|' /etc/mono/config
+fi
+dotnet build projects/LorneLix/LorneLix.csproj -nologo -v q
+if [ "$1" = test ]; then
+    dotnet build tests/QuaveRia.Tests.csproj -nologo -v q
+    xvfb-run -a mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/QuaveRia.Tests.dll -parallel none
+fi
