@@ -3,6 +3,7 @@
 // rules to the pipe's Unix socket: an allow rule with read/write access for the Users group opens
 // it to every local user, otherwise only its owner may open it.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
@@ -16,7 +17,15 @@ namespace JalraDex {
         [DllImport("libc")] static extern int chmod(string path, uint mode);
         readonly System.IO.Pipes.NamedPipeServerStream pipe;
 
+        // Mono closes the pipe's listening socket with its last server, and resets a client that
+        // connects before the next server is made; on Windows that client waits. So a server that
+        // was connected is disconnected and kept for the next one of the same name.
+        static readonly Dictionary<string, System.IO.Pipes.NamedPipeServerStream> idle = new Dictionary<string, System.IO.Pipes.NamedPipeServerStream>();
+        readonly string name;
+
         public NamedPipeServerStream(string name, PipeDirection direction, int instances, PipeTransmissionMode mode, PipeOptions options, int inSize, int outSize, PipeSecurity security) {
+            this.name = name;
+            lock (idle) if (idle.TryGetValue(name, out pipe)) { idle.Remove(name); return; }
             pipe = new System.IO.Pipes.NamedPipeServerStream(name, direction, instances, mode, options, inSize, outSize);
             SecurityIdentifier users = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
             bool everyone = false;
@@ -39,6 +48,12 @@ namespace JalraDex {
         public override void Write(byte[] buffer, int offset, int count) { pipe.Write(buffer, offset, count); }
         public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken token) { return pipe.ReadAsync(buffer, offset, count, token); }
         public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken token) { return pipe.WriteAsync(buffer, offset, count, token); }
-        protected override void Dispose(bool disposing) { if (disposing) pipe.Dispose(); base.Dispose(disposing); }
+        protected override void Dispose(bool disposing) {
+            if (disposing) lock (idle) {
+                if (!pipe.IsConnected || idle.ContainsKey(name)) pipe.Dispose();
+                else { pipe.Disconnect(); idle.Add(name, pipe); }
+            }
+            base.Dispose(disposing);
+        }
     }
 }
