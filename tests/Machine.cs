@@ -25,12 +25,22 @@ namespace QuaveRia.Tests {
         // The client's own machine install: copies the programs into ManagedConstants.Folder.
         internal int InstallClient() { string output; return Run(Path.Combine(Bin, "LorneLix.exe"), "--install-machine", out output); }
 
+        // The installed service program, as the client starts it; --install registers and starts the broker.
+        internal int Service(string arguments, out string output) { return Run(Path.GetFullPath(ManagedConstants.Executable), arguments, out output); }
+
+        internal void InstallBroker() {
+            string output;
+            InstallClient();
+            if (Service("--install " + ManagedConstants.CurrentSid, out output) != 0) throw new InvalidOperationException(output);
+            KnownStatus();
+        }
+
         internal int Run(string program, string arguments, out string output, int timeout = 60000) {
             using (Process process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, WorkingDirectory = Root, RedirectStandardOutput = true, RedirectStandardError = true })) {
+                var text = process.StandardOutput.ReadToEndAsync();
                 var error = process.StandardError.ReadToEndAsync();
-                output = process.StandardOutput.ReadToEnd();
                 if (!process.WaitForExit(timeout)) { process.Kill(); throw new System.TimeoutException(program + " " + arguments); }
-                output += error.Result;
+                output = text.Result + error.Result;
                 return process.ExitCode;
             }
         }
@@ -38,16 +48,18 @@ namespace QuaveRia.Tests {
         // Clicks a button of a message box under Xvfb, offset from the centre on the button row,
         // until that box is gone.
         internal void Click(string title, int fromCentre) {
-            string clicked = null, found, geometry;
+            string clicked = null, shape = null, found, geometry = "";
             for (int i = 0; i < 150; i++, Thread.Sleep(200)) {
-                Run("xdotool", "search --onlyvisible --name \"^" + title + "$\"", out found);
-                string[] ids = found.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-                if (clicked != null && !ids.Contains(clicked)) return;
-                if (ids.Length == 0) continue;
-                clicked = ids[0];
-                Run("xdotool", "getwindowgeometry --shell " + clicked, out geometry);
-                Func<string, int> value = name => int.Parse(geometry.Split('\n').First(line => line.StartsWith(name + "=")).Substring(name.Length + 1));
-                Run("xdotool", "mousemove --window " + clicked + " " + (value("WIDTH") / 2 + fromCentre) + " " + (value("HEIGHT") - 22) + " click 1", out geometry);
+                Run("xdotool", "search --maxdepth 1 --onlyvisible --name \"^" + title + "$\"", out found);
+                string id = found.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
+                geometry = "";
+                if (id != null) Run("xdotool", "getwindowgeometry --shell " + id, out geometry);
+                int[] size = geometry.Split('\n').Where(line => line.StartsWith("WIDTH=") || line.StartsWith("HEIGHT=")).Select(line => int.Parse(line.Split('=')[1])).ToArray();
+                // Done once the box is gone or another stands in its place (X may reuse its id).
+                if (clicked != null && (id != clicked || string.Join("x", size) != shape)) return;
+                if (id == null || size.Length != 2) continue;
+                Run("xdotool", "mousemove --window " + id + " " + (size[0] / 2 + fromCentre) + " " + (size[1] - 22) + " click 1", out found);
+                clicked = id; shape = string.Join("x", size);
             }
             throw new System.TimeoutException("Geen venster " + title);
         }

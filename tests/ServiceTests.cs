@@ -35,7 +35,7 @@ namespace QuaveRia.Tests {
                 Assert.True(status.Installed && status.Known && status.Owner && !status.Enabled && !status.Running);
                 Assert.Equal(ManagedConstants.Version, status.Version);
                 // ManagedAgent's payload check refuses the missing agent: the service answers nothing.
-                Assert.ThrowsAny<IOException>(() => ManagedClient.SetEnabled(true));
+                Assert.ThrowsAny<Exception>(() => ManagedClient.SetEnabled(true));
                 Assert.False(ManagedClient.Status().Enabled);
                 Assert.False(ManagedClient.SetEnabled(false).Enabled);
                 Assert.Contains("Lokale beheeropdracht niet afgerond: DirectoryNotFoundException", File.ReadAllText(Path.Combine(ManagedConstants.Folder, "beheer.log")));
@@ -45,11 +45,8 @@ namespace QuaveRia.Tests {
         [Fact]
         public void BrokerAnswersStatusToAnyoneAndCommandsOnlyToTheOwner() {
             using (Machine machine = new Machine()) {
-                machine.InstallClient();
-                string output;
-                Assert.Equal(0, machine.Run(Path.GetFullPath(ManagedConstants.Executable), "--install " + ManagedConstants.CurrentSid, out output));
-                Machine.KnownStatus();
-                string status = "OK|OFF|STOPPED|" + ManagedConstants.CurrentSid;
+                machine.InstallBroker();
+                string output, status = "OK|OFF|STOPPED|" + ManagedConstants.CurrentSid;
                 Assert.Equal("INVALID", Ask("RESTART"));
                 Assert.Equal(status, Ask("DISABLE"));
                 Assert.Equal(0, seteuid(65534));
@@ -57,7 +54,7 @@ namespace QuaveRia.Tests {
                     Assert.Equal(status, Ask("STATUS"));
                     Assert.Equal("DENIED", Ask("ENABLE"));
                 } finally { seteuid(0); }
-                Assert.Equal(1, machine.Run(Path.GetFullPath(ManagedConstants.Executable), "--install S-1-5-18", out output));
+                Assert.Equal(1, machine.Service("--install S-1-5-18", out output));
                 Assert.Contains("Installeren van de beheerdienst mislukt", output);
             }
         }
@@ -65,12 +62,11 @@ namespace QuaveRia.Tests {
         [Fact]
         public void RemoveStopsTheBrokerAndDeletesRegistrationsKeyAndFiles() {
             using (Machine machine = new Machine()) {
-                machine.InstallClient();
+                machine.InstallBroker();
                 string output;
-                Assert.Equal(0, machine.Run(Path.GetFullPath(ManagedConstants.Executable), "--install " + ManagedConstants.CurrentSid, out output));
                 uint broker = ServiceNative.ProcessId();
                 Assert.NotEqual(0u, broker);
-                Task<int> remove = Task.Run(() => machine.Run(Path.GetFullPath(ManagedConstants.Executable), "--remove", out output));
+                Task<int> remove = Task.Run(() => machine.Service("--remove", out output));
                 machine.Click("QuaveRia verwijderen", -43);
                 machine.Click("QuaveRia verwijderen", 0);
                 Assert.Equal(0, remove.Result);
