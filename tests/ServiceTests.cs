@@ -56,6 +56,9 @@ namespace QuaveRia.Tests {
                 } finally { seteuid(0); }
                 Assert.Equal(1, machine.Service("--install S-1-5-18", out output));
                 Assert.Contains("Installeren van de beheerdienst mislukt", output);
+                // OnStop ends the listener before the process goes, so nothing is cut off.
+                using (var broker = new JalraDex.ServiceController(ManagedConstants.Service)) { broker.Stop(); broker.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(20)); }
+                Assert.DoesNotContain("niet afgerond", File.ReadAllText(Path.Combine(ManagedConstants.Folder, "beheer.log")));
             }
         }
 
