@@ -121,6 +121,17 @@ namespace QuaveRia.Tests {
             }
         }
 
+        [Fact]
+        public void AnUpdateInProgressClosesTheInstalledClient() {
+            using (Machine machine = new Machine()) {
+                machine.InstallClient();
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(ManagedConstants.Registry)) { key.SetValue("Updating", 1, RegistryValueKind.DWord); key.Flush(); }
+                string output;
+                Assert.Equal(0, machine.Run(Path.GetFullPath(ManagedConstants.ClientExecutable), "", out output, 30000));
+                Assert.EndsWith("lokale hulpsessie wordt afgesloten.", File.ReadAllLines(LocalData.Log).Last());
+            }
+        }
+
         [Theory]
         [InlineData("--self-test")]
         [InlineData("--self-test-temporary")]
