@@ -144,6 +144,16 @@ namespace QuaveRia.Tests {
         }
 
         [Fact]
+        public void AHelperThatEndsByItselfIsSeenAsExited() {
+            using (SessionProcess session = new SessionProcess(Path.Combine(Machine.Bin, "LorneLix.exe"), "--unknown", Machine.Bin)) {
+                // As HelpForm's poll sees it.
+                for (int i = 0; i < 100 && !session.Process.HasExited; i++) System.Threading.Thread.Sleep(100);
+                Assert.True(session.Process.HasExited);
+            }
+            Assert.Throws<System.ComponentModel.Win32Exception>(() => new SessionProcess(Path.Combine(Machine.Bin, "missing.exe"), "", Machine.Bin));
+        }
+
+        [Fact]
         public void MachineInstallCopiesTheProgramsAndReportsTheMissingShortcut() {
             using (Machine machine = new Machine()) {
                 // Shortcuts.Create needs COM, which Mono lacks; the files are copied before it.
