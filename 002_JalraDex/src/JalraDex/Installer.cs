@@ -83,12 +83,12 @@ namespace JalraDex {
             string release = AppDomain.CurrentDomain.BaseDirectory;
             try {
                 ReleaseManifest manifest = ReleaseTrust.VerifyFolder(release);
-                SetUpdating(1);
+                SetValue("Updating", 1, RegistryValueKind.DWord);
                 try {
                     StopBroker();
                     foreach (string name in manifest.Files.Keys) File.Copy(Path.Combine(release, name), Path.Combine(ManagedConstants.Folder, name), true);
-                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ManagedConstants.Registry, true)) key.SetValue("Version", manifest.Version, RegistryValueKind.String);
-                } finally { SetUpdating(0); StartBroker(); }
+                    SetValue("Version", manifest.Version, RegistryValueKind.String);
+                } finally { SetValue("Updating", 0, RegistryValueKind.DWord); StartBroker(); }
                 ServiceLog.Write("Klantbeheer bijgewerkt naar versie " + manifest.Version + ".");
             } catch (Exception error) { Fail("Bijwerken mislukt: ", error); }
             finally {
@@ -96,10 +96,10 @@ namespace JalraDex {
             }
         }
 
-        static void SetUpdating(int value) {
+        static void SetValue(string name, object value, RegistryValueKind kind) {
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ManagedConstants.Registry, true)) {
                 if (key == null) throw new InvalidOperationException("Beheerinstellingen ontbreken.");
-                key.SetValue("Updating", value, RegistryValueKind.DWord);
+                key.SetValue(name, value, kind);
             }
         }
 
