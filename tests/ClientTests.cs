@@ -154,13 +154,13 @@ namespace QuaveRia.Tests {
         }
 
         [Fact]
-        public void MachineInstallCopiesTheProgramsAndReportsTheMissingShortcut() {
+        public void MachineInstallCopiesTheProgramsAndCreatesTheShortcut() {
             using (Machine machine = new Machine()) {
-                // Shortcuts.Create needs COM, which Mono lacks; the files are copied before it.
-                Assert.Equal(1, machine.InstallClient());
+                Assert.Equal(0, machine.InstallClient());
                 Assert.True(File.Exists(ManagedConstants.ClientExecutable));
                 Assert.True(File.Exists(ManagedConstants.Executable));
-                Assert.StartsWith("Installeren mislukt", File.ReadAllLines(LocalData.Log).Last().Substring(21));
+                Assert.Contains("TargetPath=" + ManagedConstants.ClientExecutable, File.ReadAllLines(Machine.Shortcut));
+                Assert.StartsWith("Klanthulp geïnstalleerd in " + ManagedConstants.Folder, File.ReadAllLines(LocalData.Log).Last().Substring(21));
             }
         }
 

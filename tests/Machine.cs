@@ -15,6 +15,7 @@ namespace QuaveRia.Tests {
         internal readonly string Root = Path.Combine(Path.GetTempPath(), "quaveria-" + Guid.NewGuid().ToString("N"));
         readonly string previous = Environment.CurrentDirectory;
         internal static string Bin { get { return AppDomain.CurrentDomain.BaseDirectory; } }
+        internal static string Shortcut { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), "QuaveRia", "QuaveRia Hulp op afstand (klant).lnk"); } }
 
         internal Machine() {
             Directory.CreateDirectory(Root);

@@ -69,12 +69,14 @@ namespace QuaveRia.Tests {
                 string output;
                 uint broker = ServiceNative.ProcessId();
                 Assert.NotEqual(0u, broker);
+                Assert.True(File.Exists(Machine.Shortcut));
                 Task<int> remove = Task.Run(() => machine.Service("--remove", out output));
                 machine.Click("QuaveRia verwijderen", -43);
                 machine.Click("QuaveRia verwijderen", 0);
                 Assert.Equal(0, remove.Result);
                 Assert.False(ServiceNative.ExistsAndValidate());
                 Assert.Null(Registry.LocalMachine.OpenSubKey(ManagedConstants.Registry));
+                Assert.False(File.Exists(Machine.Shortcut));
                 Assert.Equal(new[] { Path.GetFullPath(ManagedConstants.Executable) }, Directory.GetFiles(Path.GetFullPath(ManagedConstants.Folder)));
                 Assert.StartsWith(Path.GetFullPath(ManagedConstants.Executable) + "|", File.ReadAllText(Path.Combine(machine.Root, ".win32stub", "pending-reboot")));
             }
