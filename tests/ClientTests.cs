@@ -132,6 +132,19 @@ namespace QuaveRia.Tests {
             }
         }
 
+        [Fact]
+        public void AFailedStatusQueryLeavesStopToTheOwner() {
+            using (Machine machine = new Machine()) {
+                // A value that can't be read makes ManagedClient.Status throw.
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(ManagedConstants.Registry)) key.SetValue("Updating", "ja");
+                using (HelpForm form = new HelpForm(false)) {
+                    form.Show();
+                    for (int i = 0; i < 50 && !Field<Label>(form, "managedLabel").Text.StartsWith("Beheerstatus onbekend"); i++) Settle(form);
+                    Assert.True(Field<Button>(form, "stop").Enabled);
+                }
+            }
+        }
+
         [Theory]
         [InlineData("--self-test")]
         [InlineData("--self-test-temporary")]

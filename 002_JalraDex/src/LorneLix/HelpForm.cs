@@ -280,8 +280,9 @@ internal sealed class HelpForm : Form
         statusPending = true;
         System.Threading.Tasks.Task.Run(() => {
             // A failed query counts as Installed with Known false. This blocks Start, shows
-            // "status onbekend" and keeps Stop enabled for the owner.
-            ManagedStatus state; try { state = ManagedClient.Status(); } catch { state = new ManagedStatus { Installed = true, Known = false }; }
+            // "status onbekend" and keeps Stop enabled for the owner. The owner is unknown then, so
+            // Owner is true; the service itself refuses any other caller.
+            ManagedStatus state; try { state = ManagedClient.Status(); } catch { state = new ManagedStatus { Installed = true, Known = false, Owner = true }; }
             // BeginInvoke can throw InvalidOperationException if the handle is destroyed between
             // the check and the call. The result is then dropped.
             try { if (!IsDisposed && IsHandleCreated) BeginInvoke((Action)(() => { statusPending = false; ApplyManagedStatus(state); })); } catch (InvalidOperationException) { }
