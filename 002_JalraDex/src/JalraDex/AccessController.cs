@@ -30,9 +30,10 @@ namespace JalraDex {
                 // LocalSystem (S-1-5-18).
                 if (callerSid!=owner && callerSid!="S-1-5-18") return "DENIED";
                 if (command=="ENABLE") {
-                    // The choice is stored as on only after Start succeeds. On failure it is set
-                    // off, and Stop still runs even if that write throws.
-                    if (!agent.Alive) { try { agent.Start(); store.Enabled=true; } catch { try { store.Enabled=false; } finally { agent.Stop(); } throw; } }
+                    // The choice is stored as on only after Start succeeds, also when the agent
+                    // still runs with the choice off. On failure it is set off, and Stop still runs
+                    // even if that write throws.
+                    if (!agent.Alive || !store.Enabled) { try { agent.Start(); store.Enabled=true; } catch { try { store.Enabled=false; } finally { agent.Stop(); } throw; } }
                     return Status();
                 }
                 // The choice is cleared before stopping, and the finally still stops the agent
