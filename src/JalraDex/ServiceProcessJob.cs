@@ -55,26 +55,26 @@ namespace JalraDex {
 		[StructLayout (LayoutKind.Sequential)] struct Extended {
 			public Limits basic;
 			public Io io;
-			public UIntPtr p;
-			public UIntPtr j;
-			public UIntPtr pp;
-			public UIntPtr pj;
+			public UIntPtr processMemory;
+			public UIntPtr jobMemory;
+			public UIntPtr peakProcessMemory;
+			public UIntPtr peakJobMemory;
 		}
 		[StructLayout (LayoutKind.Sequential)] struct Io {
-			public ulong r;
-			public ulong w;
-			public ulong o;
-			public ulong rb;
-			public ulong wb;
-			public ulong ob;
+			public ulong reads;
+			public ulong writes;
+			public ulong others;
+			public ulong readBytes;
+			public ulong writeBytes;
+			public ulong otherBytes;
 		}
 		[StructLayout (LayoutKind.Sequential)] struct Limits {
 			public long processTime;
 			public long jobTime;
 			public uint flags;
-			public UIntPtr min;
-			public UIntPtr max;
-			public uint active;
+			public UIntPtr minimumWorkingSet;
+			public UIntPtr maximumWorkingSet;
+			public uint activeProcessLimit;
 			public UIntPtr affinity;
 			public uint priority;
 			public uint scheduling;
