@@ -24,7 +24,7 @@ namespace JalraDex
             {
                 // Returns an empty string when the key is missing, and the caller's
                 // SecurityIdentifier constructor then throws.
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\QuaveRia\Klantbeheer")) return key == null ? "" : Convert.ToString(key.GetValue("OwnerSid"));
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ManagedConstants.Registry)) return key == null ? "" : Convert.ToString(key.GetValue("OwnerSid"));
             }
         }
 
@@ -32,12 +32,12 @@ namespace JalraDex
         {
             get
             {
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\QuaveRia\Klantbeheer"))
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ManagedConstants.Registry))
                     return key != null && Convert.ToInt32(key.GetValue("Enabled", 0)) == 1;
             }
             set
             {
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\QuaveRia\Klantbeheer", true))
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ManagedConstants.Registry, true))
                 {
                     if (key == null) throw new InvalidOperationException("Beheerinstellingen ontbreken.");
                     key.SetValue("Enabled", value ? 1 : 0, RegistryValueKind.DWord);

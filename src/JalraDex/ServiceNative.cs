@@ -157,7 +157,7 @@ namespace JalraDex {
             IntPtr m=OpenSCManager(null,null,1u),h=IntPtr.Zero;
             try {
                 if (m==IntPtr.Zero) throw new Win32Exception();
-                h=OpenService(m,"QuaveRiaKlantbeheer",4u);
+                h=OpenService(m,ManagedConstants.Service,4u);
                 if (h==IntPtr.Zero) return 0;
                 StatusProcess s; int n;
                 if (!QueryServiceStatusEx(h,0,out s,Marshal.SizeOf(typeof(StatusProcess)),
@@ -174,7 +174,7 @@ namespace JalraDex {
             IntPtr m=OpenSCManager(null,null,1u),h=IntPtr.Zero,d=IntPtr.Zero;
             try {
                 if (m==IntPtr.Zero) throw new Win32Exception();
-                h=OpenService(m,"QuaveRiaKlantbeheer",0x0001);
+                h=OpenService(m,ManagedConstants.Service,0x0001);
                 if (h==IntPtr.Zero) {
                     if (Marshal.GetLastWin32Error()==1060) return false;
                     throw new Win32Exception();
@@ -206,8 +206,8 @@ namespace JalraDex {
                 string image="\""+ManagedConstants.Executable+"\" --service";
                 // New registrations run in their own process (0x10) and start automatically (2).
                 h=re
-                    ? OpenService(m,"QuaveRiaKlantbeheer",0xF01FFu)
-                    : CreateService(m,"QuaveRiaKlantbeheer","QuaveRia Hulp op afstand - klantbeheer",
+                    ? OpenService(m,ManagedConstants.Service,0xF01FFu)
+                    : CreateService(m,ManagedConstants.Service,"QuaveRia Hulp op afstand - klantbeheer",
                         0xF01FFu,0x10,2,1,image,null,IntPtr.Zero,null,null,null);
                 if (h==IntPtr.Zero) throw new Win32Exception();
                 if (re) {
@@ -229,7 +229,7 @@ namespace JalraDex {
             IntPtr m=OpenSCManager(null,null,1u),h=IntPtr.Zero;
             try {
                 if (m==IntPtr.Zero) throw new Win32Exception();
-                h=OpenService(m,"QuaveRiaKlantbeheer",0x10000u);  // alleen DELETE nodig
+                h=OpenService(m,ManagedConstants.Service,0x10000u);  // alleen DELETE nodig
                 if (h==IntPtr.Zero || !DeleteService(h)) throw new Win32Exception();
             } finally {
                 if (h!=IntPtr.Zero) CloseServiceHandle(h);

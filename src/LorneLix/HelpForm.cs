@@ -196,11 +196,11 @@ internal sealed class HelpForm : Form
             Directory.CreateDirectory(LocalData.Agent);
             // The .msh file is always placed in the agent folder and overwritten, so the helper
             // reads its settings from there.
-            File.Copy(Path.Combine(installationDirectory, "QuaveRia-Klanthulp-Windows-x64.msh"), Path.Combine(LocalData.Agent, "QuaveRia-Klanthulp-Windows-x64.msh"), true);
-            string executable = Path.Combine(installationDirectory, "QuaveRia-Klanthulp-Windows-x64.exe");
+            File.Copy(Path.Combine(installationDirectory, VerifiedFiles.ConfigName), Path.Combine(LocalData.Agent, VerifiedFiles.ConfigName), true);
+            string executable = Path.Combine(installationDirectory, VerifiedFiles.AgentName);
             // An installed client runs a fresh copy from the local agent folder. Temporary use
             // runs the executable in place and installs nothing.
-            if (!Program.Temporary) { executable = Path.Combine(LocalData.Agent, "QuaveRia-Klanthulp-Windows-x64.exe"); File.Copy(Path.Combine(installationDirectory, "QuaveRia-Klanthulp-Windows-x64.exe"), executable, true); }
+            if (!Program.Temporary) { executable = Path.Combine(LocalData.Agent, VerifiedFiles.AgentName); File.Copy(Path.Combine(installationDirectory, VerifiedFiles.AgentName), executable, true); }
             // The current process id is passed in the arguments so the helper can be tied to this
             // app instance.
             session = new SessionProcess(executable, VerifiedFiles.Arguments(Process.GetCurrentProcess().Id), LocalData.Agent);
