@@ -59,7 +59,7 @@ namespace JalraDex {
                         c.SafePipeHandle,out serverReported) || serverReported!=expected)
                     throw new InvalidOperationException(
                         "De lokale beheerdienst kon niet worden geverifieerd.");
-                byte[] send=System.Text.Encoding.ASCII.GetBytes(command+"\n");
+                byte[] send=Encoding.ASCII.GetBytes(command+"\n");
                 var write=c.WriteAsync(send,0,send.Length);
                 if (!write.Wait(timeout)) throw new TimeoutException();
                 return PipeProtocol.ReadLine(c,timeout);

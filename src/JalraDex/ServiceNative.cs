@@ -199,18 +199,18 @@ namespace JalraDex {
         internal static void Install() {
             // True means an owned registration already exists; it is updated in place rather than
             // recreated.
-            bool re=ExistsAndValidate();
+            bool reconcile=ExistsAndValidate();
             IntPtr m=OpenSCManager(null,null,3u),h=IntPtr.Zero;
             try {
                 if (m==IntPtr.Zero) throw new Win32Exception();
                 string image="\""+ManagedConstants.Executable+"\" --service";
                 // New registrations run in their own process (0x10) and start automatically (2).
-                h=re
+                h=reconcile
                     ? OpenService(m,ManagedConstants.Service,0xF01FFu)
                     : CreateService(m,ManagedConstants.Service,"QuaveRia Hulp op afstand - klantbeheer",
                         0xF01FFu,0x10,2,1,image,null,IntPtr.Zero,null,null,null);
                 if (h==IntPtr.Zero) throw new Win32Exception();
-                if (re) {
+                if (reconcile) {
                     if (!ChangeServiceConfig(h,uint.MaxValue,2u,uint.MaxValue,image,null,
                             IntPtr.Zero,null,null,null,null))
                         throw new Win32Exception();

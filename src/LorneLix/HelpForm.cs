@@ -311,7 +311,7 @@ internal sealed class HelpForm : Form
         else if (!preview && status != null && state.Known && session == null) status.Text = "Alle klanttoegang staat uit. Voor gewone klanthulp bevestigt u uw afspraak en kiest u Start hulp.";
         // Appended after the status text, so the tray copy below shows it too.
         if (state.Installed && !state.Owner) managedLabel.Text += " Beheerkeuze hoort bij de Windows-gebruiker die dit installeerde.";
-        { if (expected != null) expected.Enabled = !ManagedBlocking && session == null; if (start != null) start.Enabled = !ManagedBlocking && expected.Checked && session == null && !preview; if (stop != null) stop.Enabled = session != null || (state.Installed && state.Owner && (!state.Known || enabled)); }
+        if (expected != null) expected.Enabled = !ManagedBlocking && session == null; if (start != null) start.Enabled = !ManagedBlocking && expected.Checked && session == null && !preview; if (stop != null) stop.Enabled = session != null || (state.Installed && state.Owner && (!state.Known || enabled));
         if (tray != null) { tray.Text = enabled ? "QuaveRia — onbeheerde toegang AAN" : "QuaveRia Hulp op afstand"; trayStatus.Text = managedLabel.Text; trayStop.Enabled = stop.Enabled; }
     }
     private void ChangeManagedChoice()

@@ -36,7 +36,7 @@ namespace LorneLix {
             Temporary = args.Length == 1 && args[0] == "--temporary";
             // Only one recognised switch or none is accepted; anything else returns exit code 2
             // without showing any window.
-            if ((args.Length != 0 && !preview && !runMode && !Temporary)) { return 2; }
+            if (args.Length != 0 && !preview && !runMode && !Temporary) { return 2; }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // The mutex is per session, so a second start in the same logon shows a notice and
@@ -73,8 +73,7 @@ namespace LorneLix {
             bool tls = false, installFlags = false;
             // Carriage returns are dropped so both CRLF and LF files split into the same lines;
             // each key must match exactly, without extra spaces.
-            foreach (string raw in configText.Replace("\r", "").Split('\n')) {
-                string line = raw;
+            foreach (string line in configText.Replace("\r", "").Split('\n')) {
                 if (line.StartsWith("MeshServer=", StringComparison.Ordinal)) {
                     if (line != "MeshServer=wss://remote-support.example:443/agent.ashx") { throw new InvalidDataException("Onverwacht hulpserveradres."); }
                     tls = true;
